@@ -101,7 +101,7 @@ public sealed class JobTests : IDisposable
         Release("Fish1", 2f);
         Assert.True(Host.LookAndPress(_player, Host.BasketPosition));
         Assert.Contains("Hover: Spawning Basket | [<color=yellow><b>E</b></color>] Collect fish", _output.ToString());
-        Assert.Single(_output.ToString().Split("\n").Where(l => l.StartsWith("[Center")));
+        Assert.Single(_output.ToString().Split("\n"), l => l.StartsWith("[Center"));
         Assert.Contains("Fish collection started: 1.", _output.ToString());
 
         Sign sign = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("sign_notext"), new Vector3(9f, 30f, 9f), Quaternion.identity).GetComponent<Sign>();
