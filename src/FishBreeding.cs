@@ -7,7 +7,6 @@ using Jotunn.Managers;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 
 namespace ValheimFishBreeding
