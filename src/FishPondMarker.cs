@@ -83,8 +83,8 @@ namespace ValheimFishBreeding
                     continue;
                 }
 
-                ZNetView fishZ = fish.GetComponent<ZNetView>();
-                if (fishZ == null || !fishZ.IsValid() || !fishZ.IsOwner())
+                ZNetView fishView = fish.GetComponent<ZNetView>();
+                if (fishView == null || !fishView.IsValid() || !fishView.IsOwner())
                 {
                     continue;
                 }
@@ -135,8 +135,8 @@ namespace ValheimFishBreeding
                     continue;
                 }
 
-                ZNetView fishZ = fish.GetComponent<ZNetView>();
-                if (fishZ == null || !fishZ.IsValid() || !fishZ.IsOwner())
+                ZNetView fishView = fish.GetComponent<ZNetView>();
+                if (fishView == null || !fishView.IsValid() || !fishView.IsOwner())
                 {
                     _removeRecords.Add(pair.Key);
                     continue;
