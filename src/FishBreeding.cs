@@ -149,7 +149,7 @@ namespace ValheimFishBreeding
             {
                 Logger.LogError("Basket interaction Harmony patch failed: " + e);
             }
-            Logger.LogInfo("Fish Breeding v0.1.7.2 loaded: basket icon, recipe, three languages, safe local fish pickup.");
+            Logger.LogInfo("Fish Breeding v" + ModVersion + " loaded: basket icon, recipe, three languages, safe local fish pickup.");
         }
 
         internal static void LogBreedingInfo(string message)
@@ -339,8 +339,7 @@ namespace ValheimFishBreeding
                 Logger.LogWarning("AssetBundle.LoadFromFile failed at " + bundlePath);
                 return null;
             }
-            string[] names = _basketBundle.GetAllAssetNames();
-            foreach (string assetName in names)
+            foreach (string assetName in _basketBundle.GetAllAssetNames())
             {
                 if (assetName.EndsWith("/fishbreedingbasket.prefab", StringComparison.OrdinalIgnoreCase) ||
                     assetName.Equals("fishbreedingbasket.prefab", StringComparison.OrdinalIgnoreCase))

@@ -176,7 +176,7 @@ namespace ValheimFishBreeding
 
                 float distanceSqFromCenter = HorizontalDistanceSq(pos, transform.position);
                 float nearBoundary = pondRadius - 1.25f;
-                if (distanceSqFromCenter > pondRadius * pondRadius)
+                if (distanceSqFromCenter > pondRadiusSq)
                 {
                     _removeRecords.Add(pair.Key);
                     continue;
